@@ -84,7 +84,7 @@ namespace TruckArmory
                 else ArmoryManager.OnLevelReady();
             };
 
-            // The GUID doubles as the Harmony ID, so UnpatchSelf removes only this plugin's
+            // The GUID doubles as the Harmony ID, so UnpatchAll with it removes only this plugin's
             // patches.
             _harmony = new Harmony(PluginGuid);
             _harmony.PatchAll();
@@ -100,6 +100,6 @@ namespace TruckArmory
         /// <summary>
         /// Reverses PatchAll when the plugin object is destroyed.
         /// </summary>
-        private void OnDestroy() => _harmony?.UnpatchSelf();
+        private void OnDestroy() => _harmony?.UnpatchAll(PluginGuid);
     }
 }
