@@ -1,9 +1,7 @@
-using HarmonyLib;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using UnityEngine;
 
 namespace TruckArmory
@@ -130,7 +128,7 @@ namespace TruckArmory
                 if (File.Exists(LayoutFilePath))
                 {
                     string json = File.ReadAllText(LayoutFilePath);
-                    var parsed = UnityEngine.JsonUtility.FromJson<RackLayoutFile>(json);
+                    var parsed = JsonUtility.FromJson<RackLayoutFile>(json);
                     // JsonUtility.FromJson still returns an object when the "Racks" key is absent,
                     // and a freshly constructed file already has a Racks list, so only the text
                     // check can tell a missing key from a saved empty layout. A file with "Racks":
@@ -172,7 +170,7 @@ namespace TruckArmory
                 // Bays hold the same data objects that move and rotate edit, so the saved file
                 // reflects the latest changes.
                 foreach (var b in _bays) file.Racks.Add(b.Data);
-                File.WriteAllText(LayoutFilePath, UnityEngine.JsonUtility.ToJson(file, true));
+                File.WriteAllText(LayoutFilePath, JsonUtility.ToJson(file, true));
                 Plugin.Log.LogInfo($"[Layout] Saved {file.Racks.Count} rack(s) to {LayoutFilePath}");
             }
             catch (Exception e)
@@ -270,7 +268,7 @@ namespace TruckArmory
         // ------------------------------------------------------------------
         // Classification + packing
         // ------------------------------------------------------------------
-        private System.Collections.IEnumerator DelayedOrganizeCoroutine()
+        private IEnumerator DelayedOrganizeCoroutine()
         {
             // Packing runs 1.2 s after the racks spawn rather than in the same frame.
             yield return new WaitForSeconds(1.2f);
@@ -320,7 +318,7 @@ namespace TruckArmory
             }
         }
 
-        private System.Collections.Generic.IEnumerable<RackSlot> AllSlots()
+        private IEnumerable<RackSlot> AllSlots()
         {
             foreach (var bay in _bays)
                 foreach (var slot in bay.Slots)
@@ -785,7 +783,7 @@ namespace TruckArmory
             if (bay == null) return;
 
             if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))
-                bay.Data.rotY = UnityEngine.Mathf.Round(bay.Data.rotY / 90f) * 90f;
+                bay.Data.rotY = Mathf.Round(bay.Data.rotY / 90f) * 90f;
             else if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift))
                 bay.Data.rotY = (float)Math.Round(bay.Data.rotY - 15f, 1); // Shift = -15 degrees
             else
