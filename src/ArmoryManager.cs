@@ -147,19 +147,19 @@ namespace TruckArmory
 
             // Default: two columns at two heights, mirrored on both truck walls
             // (z=2.10 uses rotY=180, z=-2.10 uses rotY=0).
-            var l = new RackLayoutFile();
+            var layout = new RackLayoutFile();
             // Two columns by two heights by two walls gives 8 default racks.
             float[] cols = { 4.20f, 6.48f };
-            float[] lefts = { -1.12f, 0.08f };
+            float[] heights = { -1.12f, 0.08f };
             foreach (float x in cols)
             {
-                foreach (float ly in lefts)
+                foreach (float y in heights)
                 {
-                    l.Racks.Add(new RackPlacementData { x = x, y = ly, z = 2.10f, rotY = 180f, scale = 1f });
-                    l.Racks.Add(new RackPlacementData { x = x, y = ly, z = -2.10f, rotY = 0f, scale = 1f });
+                    layout.Racks.Add(new RackPlacementData { x = x, y = y, z = 2.10f, rotY = 180f, scale = 1f });
+                    layout.Racks.Add(new RackPlacementData { x = x, y = y, z = -2.10f, rotY = 0f, scale = 1f });
                 }
             }
-            return l;
+            return layout;
         }
 
         private void SaveLayout()
@@ -260,8 +260,8 @@ namespace TruckArmory
             {
                 // This gives seven evenly spaced local X positions, 0.2933 apart: 0.88, 0.587,
                 // 0.293, 0, -0.293, -0.587, -0.88.
-                float z = Mathf.Lerp(0.88f, -0.88f, i / 6f);
-                bay.Slots.Add(new RackSlot { Category = RackCategory.Shelf, BayTransform = bt, LocalPos = new Vector3(z, 0.42f, 0.16f), LocalRot = Quaternion.identity });
+                float x = Mathf.Lerp(0.88f, -0.88f, i / 6f);
+                bay.Slots.Add(new RackSlot { Category = RackCategory.Shelf, BayTransform = bt, LocalPos = new Vector3(x, 0.42f, 0.16f), LocalRot = Quaternion.identity });
             }
         }
 
