@@ -48,15 +48,15 @@ namespace TruckArmory
             if (string.IsNullOrEmpty(objText)) return null;
 
             var matMap = string.IsNullOrEmpty(mtlText) ? new Dictionary<string, Material>() : ParseMtl(mtlText);
-            var go2 = ParseObj(name, objText, matMap);
-            var mf = go2.GetComponent<MeshFilter>();
-            var mr2 = go2.GetComponent<MeshRenderer>();
-            if (mf != null && mr2 != null && mf.sharedMesh != null)
+            var model = ParseObj(name, objText, matMap);
+            var mf = model.GetComponent<MeshFilter>();
+            var modelRenderer = model.GetComponent<MeshRenderer>();
+            if (mf != null && modelRenderer != null && mf.sharedMesh != null)
             {
                 // Shared assets have to outlive any single rack. These flags keep them from being
                 // unloaded while the cache still references them.
                 mf.sharedMesh.hideFlags = HideFlags.DontUnloadUnusedAsset;
-                foreach (var m in mr2.sharedMaterials)
+                foreach (var m in modelRenderer.sharedMaterials)
                 {
                     if (m == null) continue;
                     m.hideFlags = HideFlags.DontUnloadUnusedAsset;
@@ -64,9 +64,9 @@ namespace TruckArmory
                 }
                 // Only a load that produced a mesh is cached, so a failed parse is retried on the
                 // next call.
-                Cache[objSuffix] = (mf.sharedMesh, mr2.sharedMaterials);
+                Cache[objSuffix] = (mf.sharedMesh, modelRenderer.sharedMaterials);
             }
-            return go2;
+            return model;
         }
 
         /// <summary>
@@ -362,8 +362,8 @@ namespace TruckArmory
                             int vi = int.Parse(pt[0], CultureInfo.InvariantCulture) - 1;
                             outV.Add(vi >= 0 && vi < verts.Count ? verts[vi] : Vector3.zero);
 
-                            if (pt.Length >= 2 && int.TryParse(pt[1], out var ti2) && ti2 - 1 >= 0 && ti2 - 1 < uvs.Count)
-                                outUv.Add(uvs[ti2 - 1]);
+                            if (pt.Length >= 2 && int.TryParse(pt[1], out var ti) && ti - 1 >= 0 && ti - 1 < uvs.Count)
+                                outUv.Add(uvs[ti - 1]);
                             else
                                 outUv.Add(Vector2.zero);
 
