@@ -621,8 +621,7 @@ namespace TruckArmory
             foreach (ItemAttributes attrs in items)
             {
                 if (attrs == null) continue;
-                RackCategory category = ClassifyItem(attrs);
-                if (category == RackCategory.None) continue;
+                if (ClassifyItem(attrs) == RackCategory.None) continue;
 
                 PhysGrabObject pgo = attrs.GetComponent<PhysGrabObject>();
                 if (pgo == null || pgo.grabbed || IsAlreadyRacked(pgo) || _recentlyReleased.ContainsKey(pgo)) continue;
