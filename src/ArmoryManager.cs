@@ -245,11 +245,11 @@ namespace TruckArmory
         {
             Transform bt = bay.Go.transform;
 
-            // Weapon carts: exactly three slots per armory rack
+            // Weapon hooks: exactly three slots per armory rack
             foreach (float y in new[] { 1.04f, 0.84f, 0.64f })
                 bay.Slots.Add(new RackSlot { Category = RackCategory.Weapon, BayTransform = bt, LocalPos = new Vector3(0.54f, y, 0.14f), LocalRot = Quaternion.Euler(0,90,0) });
 
-            // Tech carts: two rows of three slots per armory rack
+            // Tech hooks: two rows of three slots per armory rack
             float[] centerCols = { -0.24f, -0.56f, -0.88f };
             foreach (float y in new[] { 0.96f, 0.64f })
                 foreach (float x in centerCols)
@@ -537,7 +537,7 @@ namespace TruckArmory
                 if (slot.IsEmpty) slot.ItemKey = null;
             }
 
-            // Re-snap carts dropped near their matching slot.
+            // Re-snap items dropped near their matching slot.
             // Skipped in the shop run and when no player is close to the truck so
             // the FindObjectsOfType scan stays off the hot path mid-raid.
             if (Plugin.EnableReturnToRack.Value && !SemiFunc.RunIsShop() && IsAnyPlayerNearTruck())
@@ -851,13 +851,13 @@ namespace TruckArmory
             Plugin.Log.LogInfo($"[DEV F11] Spawned {spawned} small/medium test arsenal items onto the racks!");
         }
 
-        // F10: removes the rack nearest the camera and frees any carts it held.
+        // F10: removes the rack nearest the camera and frees any items it held.
         private void RemoveNearestRack(Camera mainCam)
         {
             var bay = FindNearestBay(mainCam.transform.position, 4.5f);
             if (bay == null) return;
 
-            // Release any carts it was holding so they aren't stranded
+            // Release any items it was holding so they aren't stranded
             if (SemiFunc.IsMasterClientOrSingleplayer())
             {
                 foreach (var slot in bay.Slots)
