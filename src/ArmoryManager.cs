@@ -379,7 +379,7 @@ namespace TruckArmory
         /// </summary>
         private RackSlot FindSlotForItem(RackCategory preferred, string key)
         {
-            // Prefer an empty slot in the variant's own dedicated bay
+            // Prefer an empty slot of the item's own category
             foreach (var s in AllSlots())
             {
                 if (s.IsEmpty && s.Category == preferred) return s;
